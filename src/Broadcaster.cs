@@ -10,14 +10,16 @@ namespace EZBPi
     {
         private int _portCamera;
         private int _portEZB;
+        private IPAddress _broadcastAddress;
         private bool _isRunning;
         private bool _stopRequested;
         private Timer _timer;
 
         public bool IsRunning => _timer != null;
 
-        public Broadcaster(int portEZB, int portCamera)
+        public Broadcaster(int portEZB, int portCamera, IPAddress broadcastAddress)
         {
+            _broadcastAddress = broadcastAddress;
             _portCamera = portCamera;
             _portEZB = portEZB;
         }
@@ -63,7 +65,7 @@ namespace EZBPi
 
         private void doSendUDP(string str)
         {
-            var ip = new IPEndPoint(IPAddress.Broadcast, 4242);
+            var ip = new IPEndPoint(_broadcastAddress, 4242);
             using (UdpClient client = new UdpClient())
             {
                 var data = ASCIIEncoding.ASCII.GetBytes(str);

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
@@ -68,6 +69,7 @@ namespace EZBPi
         private static bool _verbose = false;
         private static int _portEZB;
         private static int _portCamera;
+        private static IPAddress _broadcastAddress;
 
         private static void Main(string[] args)
         {
@@ -81,7 +83,7 @@ namespace EZBPi
                 var parser = new CmdLineParser(args);
                 if (parser.DoesExist("?") || parser.DoesExist("h"))
                 {
-                    Console.WriteLine("{0} -ezb=<port> -camera=<port> -verbose -serialPort=/dev/serial0", Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName));
+                    Console.WriteLine("{0} -ezb=<port> -camera=<port> -verbose -serialPort=/dev/serial0 -broadcast=<address>", Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName));
                     return;
                 }
 
@@ -89,6 +91,7 @@ namespace EZBPi
                 _portEZB = parser.GetValue("ezb", 23);
                 _portCamera = parser.GetValue("camera", 24);
                 _SERIAL_PORT = parser.GetValue("serialPort", "/dev/serial0");
+                _broadcastAddress = IPAddress.Parse(parser.GetValue("broadcast", "255.255.255.255"));
             }
             catch (Exception ex)
             {
@@ -145,7 +148,7 @@ namespace EZBPi
             _CAMServer.Start(cameraPort);
             Console.WriteLine($"Camera Server started on TCP Port: {cameraPort}");
 
-            _broadcaster = new Broadcaster(_portEZB, _portCamera);
+            _broadcaster = new Broadcaster(_portEZB, _portCamera, _broadcastAddress);
             _broadcaster.Start();
         }
 

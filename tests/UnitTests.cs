@@ -1,0 +1,76 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using EZBPi.Classes;
+using Xunit;
+
+namespace EZBPi.Tests
+{
+    public class UnitTests
+    {
+        [Fact]
+        public void CmdLineParserReadsValuesIgnoringCaseAndFallsBackToDefaults()
+        {
+            var parser = new CmdLineParser(new[] { "-EZB=2323", "-verbose", "-serialPort=/tmp/ezbpi_serial" });
+            Assert.Equal(2323, parser.GetValue("ezb", 23));
+            Assert.Equal(24, parser.GetValue("camera", 24));
+            Assert.Equal("/tmp/ezbpi_serial", parser.GetValue("serialPort", "/dev/serial0"));
+            Assert.True(parser.DoesExist("verbose"));
+            Assert.False(parser.DoesExist("h"));
+        }
+
+        [Fact]
+        public void TCPServerListsClosesAndStopsClients()
+        {
+            var port = RunningProgram.FreePort();
+            var server = new TCPServer();
+            server.OnConnection += (tcpClient, clientStream, id) => { while (clientStream.ReadByte() != -1) { } };
+            server.Start(port);
+            using (var first = new TcpClient())
+            {
+                // Start returns before its thread listens.
+                for (int i = 0; i < 100 && !first.Connected; i++)
+                {
+                    try { first.Connect("127.0.0.1", port); }
+                    catch (SocketException) { Thread.Sleep(50); }
+                }
+                var client = WaitForClient(server);
+                Assert.Equal(0, client.Id);
+                Assert.Equal(((IPEndPoint)first.Client.LocalEndPoint).Port, client.RemotePort);
+                server.CloseClientById(client.Id);
+                first.GetStream().ReadTimeout = 5000;
+                Assert.Equal(-1, first.GetStream().ReadByte());
+            }
+            using (var second = new TcpClient("127.0.0.1", port))
+            {
+                WaitForClient(server);
+                server.Stop();
+                Assert.False(server.IsRunning);
+                second.GetStream().ReadTimeout = 5000;
+                Assert.Equal(-1, second.GetStream().ReadByte());
+            }
+        }
+
+        private static TCPServerClient WaitForClient(TCPServer server)
+        {
+            for (int i = 0; i < 100 && server.GetConnectedClients().Length == 0; i++)
+                Thread.Sleep(50);
+            return Assert.Single(server.GetConnectedClients());
+        }
+
+        [Fact]
+        public void InMemoryImageHandlerHandsOnAWholeFrameOnceItEnds()
+        {
+            var frames = new List<byte[]>();
+            var handler = new InMemoryImageHandler(frames.Add);
+            handler.Process(new byte[] { 0xFF, 0xD8, 0x01 });
+            handler.Process(new byte[] { 0xFF, 0xD9, 0x02 });
+            Assert.Empty(frames);
+            handler.Process(new byte[] { 0x03, 0xFF, 0xD9 });
+            handler.Process(new byte[] { 0x04, 0xFF, 0xD9 });
+            Assert.Equal(new[] { new byte[] { 0xFF, 0xD8, 0x01, 0xFF, 0xD9, 0x02, 0x03, 0xFF, 0xD9 }, new byte[] { 0x04, 0xFF, 0xD9 } }, frames);
+        }
+    }
+}
