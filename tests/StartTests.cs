@@ -11,13 +11,13 @@ namespace EZBPi.Tests
             using (var program = new RunningProgram("-?"))
             {
                 Assert.True(program.Process.WaitForExit(20000));
-                Assert.Contains("-ezb=<port> -camera=<port> -verbose -serialPort=/dev/serial0 -broadcast=<address>", program.Output);
+                program.WaitFor("-ezb=<port> -camera=<port> -verbose -serialPort=/dev/serial0 -broadcast=<address>");
                 Assert.DoesNotContain("Press ESC to quit", program.Output);
             }
             using (var program = new RunningProgram("-ezb"))
             {
                 Assert.True(program.Process.WaitForExit(20000));
-                Assert.Contains("Commandline argument ezb is missing value", program.Output);
+                program.WaitFor("Commandline argument ezb is missing value");
                 Assert.DoesNotContain("Press ESC to quit", program.Output);
             }
         }
@@ -36,7 +36,7 @@ namespace EZBPi.Tests
                     Assert.Equal(0xDE, stream.ReadByte());
                 }
                 program.PressEscape();
-                Assert.True(program.Process.WaitForExit(20000), program.Output);
+                Assert.True(program.Process.WaitForExit(20000));
                 Assert.Equal(0, program.Process.ExitCode);
                 program.WaitFor("TCP Stopped");
                 Assert.Contains("Shutting down...", program.Output);
