@@ -39,11 +39,9 @@ namespace MMALSharp.Components
             _handler = handler;
         }
 
-        public MMALPortConfig OutputConfig { get; private set; }
-
+        // The frames already are the JPEGs that the Pi's encoder gives: there is nothing to configure.
         public void ConfigureOutputPort(MMALPortConfig config)
         {
-            OutputConfig = config;
         }
 
         internal override void Receive(byte[] frame)
@@ -87,16 +85,7 @@ namespace MMALSharp.Ports
     {
         public MMALPortConfig(MMALEncoding encodingType, MMALEncoding pixelFormat, int quality)
         {
-            EncodingType = encodingType;
-            PixelFormat = pixelFormat;
-            Quality = quality;
         }
-
-        public MMALEncoding EncodingType { get; }
-
-        public MMALEncoding PixelFormat { get; }
-
-        public int Quality { get; }
     }
 }
 

@@ -63,16 +63,11 @@ namespace MMALSharp.Config
 
 namespace MMALSharp.Common.Utility
 {
+    // The frames come from a file, at the size it has.
     public struct Resolution
     {
         public Resolution(int width, int height)
         {
-            Width = width;
-            Height = height;
         }
-
-        public int Width { get; }
-
-        public int Height { get; }
     }
 }
