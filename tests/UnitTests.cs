@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using EZBPi.Classes;
 using Xunit;
 
 namespace EZBPi.Tests
@@ -26,7 +25,8 @@ namespace EZBPi.Tests
         {
             var port = RunningProgram.FreePort();
             var server = new TCPServer();
-            server.OnConnection += (tcpClient, clientStream, id) => { while (clientStream.ReadByte() != -1) { } };
+            // A client is closed once its handler runs, as the program's handlers do.
+            server.OnConnection += (tcpClient, clientStream, id) => { clientStream.WriteByte(1); while (clientStream.ReadByte() != -1) { } };
             server.Start(port);
             using (var first = new TcpClient())
             {
@@ -36,28 +36,23 @@ namespace EZBPi.Tests
                     try { first.Connect("127.0.0.1", port); }
                     catch (SocketException) { Thread.Sleep(50); }
                 }
-                var client = WaitForClient(server);
+                first.GetStream().ReadTimeout = 5000;
+                Assert.Equal(1, first.GetStream().ReadByte());
+                var client = Assert.Single(server.GetConnectedClients());
                 Assert.Equal(0, client.Id);
                 Assert.Equal(((IPEndPoint)first.Client.LocalEndPoint).Port, client.RemotePort);
                 server.CloseClientById(client.Id);
-                first.GetStream().ReadTimeout = 5000;
                 Assert.Equal(-1, first.GetStream().ReadByte());
             }
             using (var second = new TcpClient("127.0.0.1", port))
             {
-                WaitForClient(server);
+                second.GetStream().ReadTimeout = 5000;
+                Assert.Equal(1, second.GetStream().ReadByte());
+                Assert.Single(server.GetConnectedClients());
                 server.Stop();
                 Assert.False(server.IsRunning);
-                second.GetStream().ReadTimeout = 5000;
                 Assert.Equal(-1, second.GetStream().ReadByte());
             }
-        }
-
-        private static TCPServerClient WaitForClient(TCPServer server)
-        {
-            for (int i = 0; i < 100 && server.GetConnectedClients().Length == 0; i++)
-                Thread.Sleep(50);
-            return Assert.Single(server.GetConnectedClients());
         }
 
         [Fact]
