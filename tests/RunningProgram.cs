@@ -20,6 +20,7 @@ namespace EZBPi.Tests
         public readonly int CameraPort = FreePort();
         public readonly Process Process;
         private readonly StringBuilder _output = new StringBuilder();
+        private readonly ManualResetEventSlim _answered = new ManualResetEventSlim();
 
         public RunningProgram() : this("-verbose")
         {
@@ -46,7 +47,10 @@ namespace EZBPi.Tests
                         _output.Append((char)c);
                     // Like a terminal, answer the console's cursor position query.
                     if (Output.EndsWith("\x1b[6n"))
+                    {
                         Type("\x1b[1;1R");
+                        _answered.Set();
+                    }
                 }
             }) { IsBackground = true }.Start();
         }
@@ -85,7 +89,7 @@ namespace EZBPi.Tests
 
         public void PressEscape()
         {
-            WaitFor("\x1b[6n");
+            Assert.True(_answered.Wait(20000), Output);
             Type("\x1b");
         }
 

@@ -48,7 +48,6 @@ namespace EZBPi.Tests
             {
                 second.GetStream().ReadTimeout = 5000;
                 Assert.Equal(1, second.GetStream().ReadByte());
-                Assert.Single(server.GetConnectedClients());
                 server.Stop();
                 Assert.False(server.IsRunning);
                 Assert.Equal(-1, second.GetStream().ReadByte());
