@@ -20,13 +20,6 @@ namespace EZBPi.Tests
             _program = program;
         }
 
-        private NetworkStream ConnectEZB()
-        {
-            var stream = new TcpClient("127.0.0.1", _program.EZBPort).GetStream();
-            stream.ReadTimeout = 5000;
-            return stream;
-        }
-
         private static byte[] Send(NetworkStream stream, int answerLength, params byte[] command)
         {
             stream.Write(command, 0, command.Length);
@@ -54,7 +47,7 @@ namespace EZBPi.Tests
         [Fact]
         public void PingAndFirmwareId()
         {
-            using (var stream = ConnectEZB())
+            using (var stream = RunningProgram.Connect(_program.EZBPort))
             {
                 Assert.Equal(new byte[] { 0xDE }, Send(stream, 1, 0x55));
                 Assert.Equal(new byte[] { 12, 0, 0, 0 }, Send(stream, 4, 0xFD));
@@ -64,7 +57,7 @@ namespace EZBPi.Tests
         [Fact]
         public void DigitalPortsOnOffAndGet()
         {
-            using (var stream = ConnectEZB())
+            using (var stream = RunningProgram.Connect(_program.EZBPort))
             {
                 Assert.Equal(new byte[] { 0x01 }, Send(stream, 1, 0x64 + 6, 0x64 + 5, 0x94 + 5));
                 Assert.Equal(new byte[] { 0x00, 0x01 }, Send(stream, 2, 0x7C + 5, 0x94 + 5, 0x94 + 6));
@@ -74,7 +67,7 @@ namespace EZBPi.Tests
         [Fact]
         public void I2CCommandsTakeExactlyTheirArguments()
         {
-            using (var stream = ConnectEZB())
+            using (var stream = RunningProgram.Connect(_program.EZBPort))
             {
                 var answer = Send(stream, 6, 0x0A, 0x50, 2, 0xFD, 0xFD, 0x55, 0x0B, 0x50, 3, 0x55, 0x04, 0x11, 0xFD, 0xFD, 0xFD, 0xFD, 0x55);
                 Assert.Equal(new byte[] { 0xDE, 0xDE, 0xDE }, new[] { answer[0], answer[4], answer[5] });
@@ -84,7 +77,7 @@ namespace EZBPi.Tests
         [Fact]
         public void SoundStreamCommandsTakeExactlyTheirArguments()
         {
-            using (var stream = ConnectEZB())
+            using (var stream = RunningProgram.Connect(_program.EZBPort))
             {
                 Assert.Equal(new byte[] { 0xDE }, Send(stream, 1, 0xFE, 0x00, 0xFE, 0x01, 3, 0xFD, 0xFD, 0xFD, 0xFE, 0x02, 0x55));
             }
@@ -94,7 +87,7 @@ namespace EZBPi.Tests
         public void CpuTemperatureComesFromTheThermalFile()
         {
             var value = Convert.ToInt32(File.ReadAllText(Path.Combine(RunningProgram.Root, "stubs/thermal/thermal_zone0/temp")));
-            using (var stream = ConnectEZB())
+            using (var stream = RunningProgram.Connect(_program.EZBPort))
             {
                 Assert.Equal((int)((value / 1000) * 38.20969937305786), BitConverter.ToUInt16(Send(stream, 2, 0x04, 0x03), 0));
             }
@@ -103,7 +96,7 @@ namespace EZBPi.Tests
         [Fact]
         public void UartBeforeAndAfterInit()
         {
-            using (var stream = ConnectEZB())
+            using (var stream = RunningProgram.Connect(_program.EZBPort))
             {
                 Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 0xDE }, Send(stream, 6, 0x04, 0x07, 0x04, 0x08, 3, 0, 0x55));
 
@@ -132,9 +125,8 @@ namespace EZBPi.Tests
             File.WriteAllBytes(RunningProgram.FramePath, frame);
             for (int client = 0; client < 2; client++)
             {
-                using (var stream = new TcpClient("127.0.0.1", _program.CameraPort).GetStream())
+                using (var stream = RunningProgram.Connect(_program.CameraPort))
                 {
-                    stream.ReadTimeout = 5000;
                     for (int i = 0; i < 3; i++)
                     {
                         Assert.Equal("EZIMG", Encoding.ASCII.GetString(RunningProgram.Read(stream, 5)));
@@ -149,7 +141,7 @@ namespace EZBPi.Tests
         [Fact]
         public void VerboseLogsAnUnknownCommandAndGoesOn()
         {
-            using (var stream = ConnectEZB())
+            using (var stream = RunningProgram.Connect(_program.EZBPort))
             {
                 Assert.Equal(new byte[] { 0xDE }, Send(stream, 1, 0xC0, 0x55));
             }

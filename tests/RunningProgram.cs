@@ -69,6 +69,13 @@ namespace EZBPi.Tests
             return port;
         }
 
+        public static NetworkStream Connect(int port)
+        {
+            var stream = new TcpClient("127.0.0.1", port).GetStream();
+            stream.ReadTimeout = 5000;
+            return stream;
+        }
+
         public static byte[] Read(Stream stream, int count)
         {
             var data = new byte[count];

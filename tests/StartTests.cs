@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 using Xunit;
 
 namespace EZBPi.Tests
@@ -29,9 +28,8 @@ namespace EZBPi.Tests
             using (var program = new RunningProgram(""))
             {
                 program.WaitFor("Press ESC to quit");
-                using (var stream = new TcpClient("127.0.0.1", program.EZBPort).GetStream())
+                using (var stream = RunningProgram.Connect(program.EZBPort))
                 {
-                    stream.ReadTimeout = 5000;
                     stream.WriteByte(0x55);
                     Assert.Equal(0xDE, stream.ReadByte());
                 }
