@@ -46,7 +46,7 @@ namespace EZBPi.Tests
                     lock (_output)
                         _output.Append((char)c);
                     // Like a terminal, answer the console's cursor position query.
-                    if (Output.EndsWith("\x1b[6n"))
+                    if (c == 'n' && Output.EndsWith("\x1b[6n"))
                     {
                         Type("\x1b[1;1R");
                         _answered.Set();
