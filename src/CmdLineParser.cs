@@ -36,7 +36,7 @@ namespace EZBPi
             paramName = paramName.Replace(_starter, string.Empty);
             foreach (var arg in _args)
             {
-                var param = arg.Replace(_starter, string.Empty);
+                var param = arg.TrimStart(_starter.ToCharArray());
                 var args = param.Split(new string[] { _separator }, StringSplitOptions.RemoveEmptyEntries);
                 if (args[0].Equals(paramName, StringComparison.InvariantCultureIgnoreCase))
                 {
@@ -55,7 +55,7 @@ namespace EZBPi
             paramName = paramName.Replace(_starter, string.Empty);
             foreach (var arg in _args)
             {
-                var param = arg.Replace(_starter, string.Empty);
+                var param = arg.TrimStart(_starter.ToCharArray());
                 var args = param.Split(new string[] { _separator }, StringSplitOptions.RemoveEmptyEntries);
                 if (args[0].Equals(paramName, StringComparison.InvariantCultureIgnoreCase))
                 {

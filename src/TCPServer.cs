@@ -151,14 +151,24 @@ namespace EZBPi
                     {
                         continue;
                     }
-                    _tcpClientList[i] = _tcpListener.AcceptTcpClient();
+                    try
+                    {
+                        _tcpClientList[i] = _tcpListener.AcceptTcpClient();
 
-                    if (OnLog != null)
-                        OnLog(DateTime.Now, string.Format("TCP Connection from: {0}", ((IPEndPoint)_tcpClientList[i].Client.RemoteEndPoint).Address));
+                        if (OnLog != null)
+                            OnLog(DateTime.Now, string.Format("TCP Connection from: {0}", ((IPEndPoint)_tcpClientList[i].Client.RemoteEndPoint).Address));
 
-                    //create a thread to handle communication with connected client
-                    Thread clientThread = new Thread(new ParameterizedThreadStart(handleClientScriptCommand));
-                    clientThread.Start(new clientVariables(_tcpClientList[i], i));
+                        //create a thread to handle communication with connected client
+                        Thread clientThread = new Thread(new ParameterizedThreadStart(handleClientScriptCommand));
+                        clientThread.Start(new clientVariables(_tcpClientList[i], i));
+                    }
+                    catch (SocketException ex) when (ex.SocketErrorCode != SocketError.Interrupted)
+                    {
+                        // One connection failed (e.g. reset before it was served): drop it and keep listening; a stopped listener ends the loop
+                        _tcpClientList[i]?.Client.Close();
+                        if (OnLog != null)
+                            OnLog(DateTime.Now, string.Format("Error {0}", ex.Message));
+                    }
                 }
             }
             catch (ThreadAbortException)

@@ -27,6 +27,10 @@ namespace EZBPi.Tests
             var server = new TCPServer();
             // A client is closed once its handler runs, as the program's handlers do.
             server.OnConnection += (tcpClient, clientStream, id) => { clientStream.WriteByte(1); while (clientStream.ReadByte() != -1) { } };
+            // The first connection's log waits until a client has connected and reset, so the listener meets a reset connection next.
+            var reset = new ManualResetEventSlim();
+            var dropped = new ManualResetEventSlim();
+            server.OnLog += (time, text) => { if (text.StartsWith("TCP Connection")) reset.Wait(5000); else if (text.StartsWith("Error")) dropped.Set(); };
             server.Start(port);
             using (var first = new TcpClient())
             {
@@ -36,8 +40,12 @@ namespace EZBPi.Tests
                     try { first.Connect("127.0.0.1", port); }
                     catch (SocketException) { Thread.Sleep(50); }
                 }
+                using (var resetting = new TcpClient("127.0.0.1", port))
+                    resetting.Client.LingerState = new LingerOption(true, 0);
+                reset.Set();
                 first.GetStream().ReadTimeout = 5000;
                 Assert.Equal(1, first.GetStream().ReadByte());
+                Assert.True(dropped.Wait(5000));
                 var client = Assert.Single(server.GetConnectedClients());
                 Assert.Equal(0, client.Id);
                 Assert.Equal(((IPEndPoint)first.Client.LocalEndPoint).Port, client.RemotePort);
