@@ -284,23 +284,23 @@ namespace EZBPi
 
                 while (_EZBServer.IsRunning)
                 {
-                    var doubleCommand = clientStream.ReadByte();
+                    var cmd = clientStream.ReadByte();
 
-                    if (doubleCommand == -1)
+                    if (cmd == -1)
                     {
                         throw new Exception("Disconnected by remote host");
                     }
 
-                    if (doubleCommand == CmdPing)
+                    if (cmd == CmdPing)
                     {
                         Log("Ping");
                         clientStream.WriteByte(0xDE);
                     }
-                    else if (doubleCommand == CmdGetFirmwareID)
+                    else if (cmd == CmdGetFirmwareID)
                     {
                         clientStream.Write(get32Bit(_FIRMWARE_ID), 0, 4);
                     }
-                    else if (doubleCommand == CmdI2CWrite)
+                    else if (cmd == CmdI2CWrite)
                     {
                         Log("I2C Write");
                         // CmdUnknown
@@ -311,7 +311,7 @@ namespace EZBPi
                             clientStream.ReadByte();
                         }
                     }
-                    else if (doubleCommand == CmdI2CRead)
+                    else if (cmd == CmdI2CRead)
                     {
                         Log("I2C Read");
                         // CmdUnknown
@@ -324,30 +324,30 @@ namespace EZBPi
                             clientStream.WriteByte((byte)new Random().Next(1, 255));
                         }
                     }
-                    else if (doubleCommand >= CmdSetDigitalPortOn && doubleCommand <= CmdSetDigitalPortOn + 23)
+                    else if (cmd >= CmdSetDigitalPortOn && cmd <= CmdSetDigitalPortOn + 23)
                     {
-                        var port = doubleCommand - CmdSetDigitalPortOn;
+                        var port = cmd - CmdSetDigitalPortOn;
                         Log($"Digital port {port} ON");
                         var portPin = Pi.Gpio[port];
                         portPin.PinMode = GpioPinDriveMode.Output;
                         portPin.Write(true);
                     }
-                    else if (doubleCommand >= CmdSetDigitalPortOff && doubleCommand <= CmdSetDigitalPortOff + 23)
+                    else if (cmd >= CmdSetDigitalPortOff && cmd <= CmdSetDigitalPortOff + 23)
                     {
-                        var port = doubleCommand - CmdSetDigitalPortOff;
+                        var port = cmd - CmdSetDigitalPortOff;
                         Log($"Digital port {port} OFF");
                         var portPin = Pi.Gpio[port];
                         portPin.PinMode = GpioPinDriveMode.Output;
                         portPin.Write(false);
                     }
-                    else if (doubleCommand >= CmdGetDigitalPort && doubleCommand <= CmdGetDigitalPort + 23)
+                    else if (cmd >= CmdGetDigitalPort && cmd <= CmdGetDigitalPort + 23)
                     {
-                        var port = doubleCommand - CmdGetDigitalPort;
+                        var port = cmd - CmdGetDigitalPort;
                         Log($"Return port {port} status");
                         var portPin = Pi.Gpio[port];
                         clientStream.WriteByte(portPin.Read() ? (byte)0x01 : (byte)0x00);
                     }
-                    else if (doubleCommand == CmdSoundStreamCmd)
+                    else if (cmd == CmdSoundStreamCmd)
                     {
                         Log("Audio Stream Cmd");
                         var command = clientStream.ReadByte();
@@ -370,7 +370,7 @@ namespace EZBPi
                             Log("Audio Play");
                         }
                     }
-                    else if (doubleCommand == CmdEZBv4)
+                    else if (cmd == CmdEZBv4)
                     {
                         Log("EZ-B v4 Command");
 
@@ -486,7 +486,7 @@ namespace EZBPi
                     }
                     else
                     {
-                        Log("Unknown command: {0}", doubleCommand);
+                        Log("Unknown command: {0}", cmd);
                     }
                 }
             }
