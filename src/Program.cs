@@ -136,9 +136,9 @@ namespace EZBPi
             Console.WriteLine($"Serial port is: {_SERIAL_PORT}");
 
             _EZBServer = new TCPServer();
-            _EZBServer.OnConnection += _TCPServer_OnConnection;
-            _EZBServer.OnDisconnect += _TCPServer_OnDisconnect;
-            _EZBServer.OnLog += _TCPServer_OnLog;
+            _EZBServer.OnConnection += _EZBServer_OnConnection;
+            _EZBServer.OnDisconnect += _EZBServer_OnDisconnect;
+            _EZBServer.OnLog += _EZBServer_OnLog;
             _EZBServer.Start(ezbPort);
             Console.WriteLine($"EZ-B Server started on TCP Port: {ezbPort}");
             _CAMServer = new TCPServer();
@@ -268,15 +268,15 @@ namespace EZBPi
         {
             return BitConverter.GetBytes(Convert.ToUInt32(inVal));
         }
-        void _TCPServer_OnLog(DateTime time, string logTxt)
+        void _EZBServer_OnLog(DateTime time, string logTxt)
         {
             Console.WriteLine($"EZB: {logTxt}");
         }
-        void _TCPServer_OnDisconnect(int id)
+        void _EZBServer_OnDisconnect(int id)
         {
             Console.WriteLine($"EZB disconnected on tty:{id}");
         }
-        void _TCPServer_OnConnection(TcpClient tcpClient, NetworkStream clientStream, int id)
+        void _EZBServer_OnConnection(TcpClient tcpClient, NetworkStream clientStream, int id)
         {
             try
             {
