@@ -50,8 +50,7 @@ namespace EZBPi
         private string[] GetIPAddressesLocal()
         {
             var addrs = new System.Collections.Generic.List<string>();
-            IPHostEntry host;
-            host = Dns.GetHostEntry(Dns.GetHostName());
+            IPHostEntry host = Dns.GetHostEntry(Dns.GetHostName());
             foreach (var ip in host.AddressList)
             {
                 if (ip.AddressFamily == AddressFamily.InterNetwork)
@@ -90,8 +89,8 @@ namespace EZBPi
                     if (_stopRequested)
                         return;
 
-                    doSendUDP($"EZ-B||{"EZBPi Server"}||{address}||{_portEZB}");
-                    doSendUDP($"Camera||{"Pi Camera"}||{address}||{_portCamera}");
+                    doSendUDP($"EZ-B||EZBPi Server||{address}||{_portEZB}");
+                    doSendUDP($"Camera||Pi Camera||{address}||{_portCamera}");
                 }
             }
             catch (Exception ex)
