@@ -11,7 +11,7 @@ namespace EZBPi
         private int _portCamera;
         private int _portEZB;
         private IPAddress _broadcastAddress;
-        private bool _isRunning;
+        private bool _isSending;
         private bool _stopRequested;
         private Timer _timer;
 
@@ -75,10 +75,10 @@ namespace EZBPi
 
         private void _timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (_isRunning)
+            if (_isSending)
                 return;
 
-            _isRunning = true;
+            _isSending = true;
             try
             {
                 if (_stopRequested)
@@ -99,7 +99,7 @@ namespace EZBPi
             }
             finally
             {
-                _isRunning = false;
+                _isSending = false;
             }
         }
     }
