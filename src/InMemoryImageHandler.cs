@@ -17,7 +17,7 @@ namespace EZBPi
         public override void Process(byte[] data)
         {
             WorkingData.AddRange(data);
-            if((data.Length - 2) > -1 && data[data.Length - 2] == (byte)0xFF && data[data.Length - 1] == (byte)0xD9)
+            if (data.Length > 1 && data[data.Length - 2] == 0xFF && data[data.Length - 1] == 0xD9)
             {
                 _newFrameDataHandler(WorkingData.ToArray());
                 WorkingData.Clear();
